@@ -152,6 +152,8 @@ internal sealed class WarDirector
         {
             if (human.isPlayer || human.isDead || human.transform == null)
                 return;
+            if (Vector3.Distance(human.transform.position, player.transform.position) > ModConfig.ScanRadius.Value)
+                return;
         }
         catch { return; }
         if (_humanIds.Add(human.humanID))
