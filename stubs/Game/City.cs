@@ -31,7 +31,7 @@ public class MainMenuController
     public void SelectGenNewCity() => CityConstructor.Instance.GenerateNewCity();
 }
 
-public class CityConstructor
+public class CityConstructor : MonoBehaviour
 {
     public const float BlockSize = 60f;
     private static readonly string[] FirstNames = { "Ada", "Bruno", "Clara", "Dmitri", "Elena", "Felix", "Greta", "Hugo" };
@@ -40,11 +40,13 @@ public class CityConstructor
     public static CityConstructor Instance;
 
     private readonly System.Random _seeds = new System.Random();
+    private int _framesToStart;
 
     /// <summary>
     /// (cityX-2) x (cityY-2) blocks along +x and +z, each with a street whose anchor node is the
     /// block's corner, and a building with one home, its door locked, four citizens living there.
-    /// The player stands in the first street with the main camera, facing +z.
+    /// The player stands in the first street with the main camera, facing +z. As generation takes
+    /// frames in the game, the start event comes on the second frame after the city is in place.
     /// </summary>
     public void GenerateNewCity()
     {
@@ -90,7 +92,15 @@ public class CityConstructor
         {
             citizen.GenerateRoutineGoals();
         }
-        TriggerStartEvent();
+        _framesToStart = 2;
+    }
+
+    private void Update()
+    {
+        if (_framesToStart > 0 && --_framesToStart == 0)
+        {
+            TriggerStartEvent();
+        }
     }
 
     private static T Spawn<T>(CityData city, Vector3 position, string firstName, string surName) where T : Human

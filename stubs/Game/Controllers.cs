@@ -153,7 +153,7 @@ public static class Game
     public static void Open()
     {
         RestartSafeController.Instance = new RestartSafeController();
-        CityConstructor.Instance = new CityConstructor();
+        CityConstructor.Instance = new GameObject("CityConstructor").AddComponent<CityConstructor>();
         MainMenuController.Instance = new MainMenuController();
         SideJobController.Instance = new SideJobController();
         CasePanelController.Instance = new CasePanelController();

@@ -13,6 +13,7 @@ namespace UnityEngine
         /// <summary>What GUI drew in the last frame: rectangles, with the text of each label.</summary>
         public static readonly List<(Rect Rect, string Text)> Drawn = new List<(Rect Rect, string Text)>();
         private static readonly HashSet<KeyCode> Tapped = new HashSet<KeyCode>();
+        private static readonly Dictionary<(Type, string), MethodInfo> Messages = new Dictionary<(Type, string), MethodInfo>();
 
         /// <summary>Advances time, calls Update on every enabled behaviour of every active object,
         /// then OnGUI for a Repaint, then clears the frame's presses and mouse movement.</summary>
@@ -82,7 +83,11 @@ namespace UnityEngine
 
         internal static void Call(Component component, string message)
         {
-            var method = component.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes);
+            var key = (component.GetType(), message);
+            if (!Messages.TryGetValue(key, out var method))
+            {
+                method = Messages[key] = key.Item1.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes);
+            }
             try
             {
                 method?.Invoke(component, null);
