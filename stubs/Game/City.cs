@@ -33,7 +33,7 @@ public class MainMenuController
 
 public class CityConstructor : MonoBehaviour
 {
-    public const float BlockSize = 60f;
+    private const float BlockSize = 60f;
     private static readonly string[] FirstNames = { "Ada", "Bruno", "Clara", "Dmitri", "Elena", "Felix", "Greta", "Hugo" };
     private static readonly string[] SurNames = { "Abbott", "Baker", "Castillo", "Dorsey", "Evans", "Fischer", "Grant", "Holm" };
 

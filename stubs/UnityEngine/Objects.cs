@@ -70,7 +70,6 @@ namespace UnityEngine
 
         public Transform transform { get; private set; }
         public string tag { get; set; } = "Untagged";
-        public bool activeSelf => _active;
         public bool activeInHierarchy => _active && this != null && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value) => _active = value;
