@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using UnityEngine;
 using UnityEngine.Events;
@@ -24,8 +25,9 @@ internal sealed class Hud
     private readonly Text _weaponLabel;
     private readonly GameObject _scoreboard;
     private readonly Text _scores;
-    /// <summary>Newest first, each with the seconds it has left.</summary>
+    /// <summary>Newest first, each with the time on _feedClock at which it drops out.</summary>
     private readonly List<KeyValuePair<string, float>> _feedLines = new List<KeyValuePair<string, float>>();
+    private float _feedClock;
     private float _statusTimer;
 
     internal bool IsAlive => _root != null;
@@ -91,20 +93,8 @@ internal sealed class Hud
             }
         }
 
-        var count = _feedLines.Count;
-        for (var i = count - 1; i >= 0; i--)
-        {
-            var left = _feedLines[i].Value - dt;
-            if (left <= 0f)
-            {
-                _feedLines.RemoveAt(i);
-            }
-            else
-            {
-                _feedLines[i] = new KeyValuePair<string, float>(_feedLines[i].Key, left);
-            }
-        }
-        if (_feedLines.Count != count)
+        _feedClock += dt;
+        if (_feedLines.RemoveAll(line => line.Value <= _feedClock) > 0)
         {
             RefreshFeed();
         }
@@ -113,7 +103,7 @@ internal sealed class Hud
     /// <summary>Adds a line on top of the kill feed for ModConfig.KillFeedSeconds.</summary>
     internal void AddFeedLine(string text)
     {
-        _feedLines.Insert(0, new KeyValuePair<string, float>(text, ModConfig.KillFeedSeconds.Value));
+        _feedLines.Insert(0, new KeyValuePair<string, float>(text, _feedClock + ModConfig.KillFeedSeconds.Value));
         RefreshFeed();
     }
 
@@ -162,12 +152,7 @@ internal sealed class Hud
 
     private void RefreshFeed()
     {
-        var lines = new List<string>();
-        foreach (var line in _feedLines)
-        {
-            lines.Add(line.Key);
-        }
-        _feed.text = string.Join("\n", lines);
+        _feed.text = string.Join("\n", _feedLines.Select(line => line.Key));
     }
 
     private static RectTransform AddRect(GameObject parent, string name, float x, float y, float width, float height)
