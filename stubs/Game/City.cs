@@ -69,7 +69,6 @@ public class CityConstructor : MonoBehaviour
                 door.isLocked = true;
                 city.gameLocationDirectory.Add(street);
                 city.gameLocationDirectory.Add(home);
-                player.currentGameLocation ??= street;
                 for (var i = 0; i < 4; i++)
                 {
                     var citizen = Spawn<Citizen>(city, corner + new Vector3(3f * i, 0f, 12f), FirstNames[rng.Next(FirstNames.Length)], SurNames[rng.Next(SurNames.Length)]);

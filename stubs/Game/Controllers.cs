@@ -34,15 +34,11 @@ public class MurderController
         public int weaponID;
         public InteractablePreset weaponPreset;
         public NewAddress location;
-        public MurderPreset preset;
-        public MurderMO mo;
 
         public Murder(Human newMurderer, Human newVictim, MurderPreset newPreset, MurderMO newMO, Human accomplice)
         {
             murderer = newMurderer;
             victim = newVictim;
-            preset = newPreset;
-            mo = newMO;
         }
     }
 }
