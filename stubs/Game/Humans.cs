@@ -37,10 +37,17 @@ public class Human : Actor
         currentHealth = System.Math.Max(0f, currentHealth - amount);
     }
 
+    /// <summary>The human dies; the body is discovered, a murder case opens and the place becomes a crime scene.</summary>
     public void Murder(Human killer, bool instant, MurderController.Murder murder, Interactable weapon, float delay)
     {
         isDead = true;
         death = new Death(killer);
+        MurderController.Instance.OnVictimDiscovery();
+        GameplayController.Instance.NewMurderCaseNotify();
+        MurderController.Instance.AssignActiveCase();
+        CasePanelController.Instance.SetActiveCase(new Case());
+        InterfaceController.Instance.NewMurderCaseDisplay();
+        currentGameLocation?.SetAsCrimeScene(true);
     }
 
     public bool TryGiveItem(Interactable item, Human giver, bool allowSwap, bool forceDrop)
@@ -64,11 +71,12 @@ public class Human : Actor
 
 public class Citizen : Human
 {
-    /// <summary>At zero health the citizen is knocked out.</summary>
+    /// <summary>The citizen reacts, and at zero health is knocked out.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void RecieveDamage(float amount, Actor fromWho)
     {
         base.RecieveDamage(amount, fromWho);
+        ai.TriggerReactionIndicator();
         if (currentHealth <= 0f && !isDead)
         {
             ai.SetKO(true);
@@ -149,10 +157,22 @@ public class NewAIController : MonoBehaviour
     {
         persuit = true;
         persuitTarget = target;
+        if (target == Player.Instance)
+        {
+            StatusController.Instance.Pursued();
+        }
     }
 
-    /// <summary>Lands one blow at once.</summary>
-    public void StartAttack(Actor target) => (target as Human)?.RecieveDamage(BlowDamage, human);
+    /// <summary>Lands one blow at once; with a weapon in hand it goes through the toolbox's Shoot.</summary>
+    public void StartAttack(Actor target)
+    {
+        if (currentWeapon != null)
+        {
+            bool ejectBrass = true, forcePhysicsEjectBrass = false;
+            Toolbox.Instance.Shoot(human, ref ejectBrass, ref forcePhysicsEjectBrass);
+        }
+        (target as Human)?.RecieveDamage(BlowDamage, human);
+    }
 
     public void SetCurrentWeapon(Interactable weapon) => currentWeapon = weapon;
 
