@@ -64,6 +64,11 @@ while ((line = Console.ReadLine()) != null)
                 }
                 var camera = Resources.FindObjectsOfTypeAll<Camera>().Where(c => c.enabled && c.gameObject.activeInHierarchy).OrderByDescending(c => c.depth).FirstOrDefault();
                 Console.WriteLine("camera: " + (camera != null ? camera.name + " at " + camera.transform.position : "none"));
+                var citizens = CityData.Instance?.citizenDirectory ?? new Il2CppSystem.Collections.Generic.List<Citizen>();
+                Console.WriteLine($"game: cases {CasePanelController.Instance.activeCases.Count}, crime scenes {GameplayController.Instance.crimeScenes.Count}, "
+                    + $"case displays {InterfaceController.Instance.murderCaseDisplays}, statuses {StatusController.Instance.activeStatuses.Count}, "
+                    + $"reactions {citizens.Count(c => c.ai.reactionIndicatorShown)}, brass {Toolbox.Instance.brassEjected}, "
+                    + $"locked doors {citizens.Select(c => c.ai.doorCheckDoor).Distinct().Count(d => d.isLocked)}, routine goals {citizens.Count(c => c.routineGoalsGenerated)}");
                 break;
             default:
                 Console.WriteLine("unknown command: " + line);
