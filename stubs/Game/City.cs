@@ -19,8 +19,8 @@ public class RestartSafeController
 {
     public static RestartSafeController Instance;
 
-    public int cityX = 4;
-    public int cityY = 4;
+    public int cityX = 5;
+    public int cityY = 5;
 }
 
 public class MainMenuController
