@@ -76,8 +76,9 @@ public class AnarchyBehaviour : MonoBehaviour
             var city = CityData.Instance;
             if (city == null)
             {
-                // Cleared while no city exists, so the next city waits for its own completion
-                // callback.
+                // Cleared while no city exists, so the next city, even one of the same seed, waits
+                // for its own completion callback and sets up again.
+                _cityReady = false;
                 _generationComplete = false;
                 Hud?.SetVisible(false);
                 return;

@@ -96,6 +96,15 @@ public class JobTests
 
         Host.Run(1.5f);
         Assert.Contains("Anarchy init done: street weapons=300, armed NPCs=20", Host.LogSince(mark));
+
+        // Leaving the city and loading one of the same seed sets up again.
+        CityData.Instance = null;
+        Host.Run(Host.Frame);
+        CityData.Instance = city;
+        mark = Host.LogMark();
+        CityConstructor.Instance.TriggerStartEvent();
+        Host.Run(2 * Host.Frame);
+        Assert.Contains("Anarchy city started: " + city.seed, Host.LogSince(mark));
     }
 
     [Fact]
