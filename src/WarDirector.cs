@@ -8,11 +8,11 @@ namespace AnarchyMode;
 
 internal sealed class WarDirector
 {
-    private readonly System.Collections.Generic.List<Human> _humans = new System.Collections.Generic.List<Human>();
-    private readonly System.Collections.Generic.Dictionary<int, float> _bravery = new System.Collections.Generic.Dictionary<int, float>();
-    private readonly System.Collections.Generic.Dictionary<int, float> _nextAttack = new System.Collections.Generic.Dictionary<int, float>();
-    private readonly System.Collections.Generic.Dictionary<int, DoorPlan> _doorPlans = new System.Collections.Generic.Dictionary<int, DoorPlan>();
-    private readonly System.Collections.Generic.HashSet<int> _humanIds = new System.Collections.Generic.HashSet<int>();
+    private readonly List<Human> _humans = new List<Human>();
+    private readonly Dictionary<int, float> _bravery = new Dictionary<int, float>();
+    private readonly Dictionary<int, float> _nextAttack = new Dictionary<int, float>();
+    private readonly Dictionary<int, DoorPlan> _doorPlans = new Dictionary<int, DoorPlan>();
+    private readonly HashSet<int> _humanIds = new HashSet<int>();
     private System.Random _rng;
     private string _seed;
     private float _timer;
@@ -44,7 +44,7 @@ internal sealed class WarDirector
         _timer -= dt;
         if (_timer > 0f)
             return;
-        _timer = System.Math.Max(0.2f, ModConfig.AggressionInterval.Value);
+        _timer = Math.Max(0.2f, ModConfig.AggressionInterval.Value);
 
         var city = CityData.Instance;
         var player = Player.Instance;
@@ -57,7 +57,7 @@ internal sealed class WarDirector
 
         var now = Time.time;
         int started = 0;
-        int maxPerTick = System.Math.Max(1, ModConfig.MaxAttackersPerTick.Value);
+        int maxPerTick = Math.Max(1, ModConfig.MaxAttackersPerTick.Value);
 
         for (int i = 0; i < _humans.Count; i++)
         {
@@ -88,15 +88,15 @@ internal sealed class WarDirector
 
             if (ai.currentWeapon != null)
             {
-                try { ai.SetPersue(target, false, 2, true, System.Math.Max(ModConfig.AttackRadius.Value, 500f)); }
-                catch (System.Exception ex) { if (_attackErrors++ < 5) Plugin.Logger.LogWarning("SetPersue: " + ex); }
+                try { ai.SetPersue(target, false, 2, true, Math.Max(ModConfig.AttackRadius.Value, 500f)); }
+                catch (Exception ex) { if (_attackErrors++ < 5) Plugin.Logger.LogWarning("SetPersue: " + ex); }
                 try
                 {
                     ai.StartAttack(target);
                     _nextAttack[human.humanID] = now + Cooldown(human);
                     started++;
                 }
-                catch (System.Exception ex) { if (_attackErrors++ < 5) Plugin.Logger.LogWarning("StartAttack: " + ex); _nextAttack[human.humanID] = now + 3f; }
+                catch (Exception ex) { if (_attackErrors++ < 5) Plugin.Logger.LogWarning("StartAttack: " + ex); _nextAttack[human.humanID] = now + 3f; }
             }
         }
 
@@ -135,7 +135,7 @@ internal sealed class WarDirector
                 }
             }
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Plugin.Logger.LogWarning("CollectHumans: " + ex.Message);
         }
@@ -164,7 +164,7 @@ internal sealed class WarDirector
     {
         var aPos = attacker.transform.position;
         float bravery = Bravery(attacker);
-        float radius = System.Math.Max(ModConfig.AttackRadius.Value, 120f);
+        float radius = Math.Max(ModConfig.AttackRadius.Value, 120f);
 
         float playerDist = Vector3.Distance(aPos, player.transform.position);
         if (!player.isDead && playerDist <= radius && _rng.NextDouble() < 0.18 + bravery * 0.25)
@@ -223,7 +223,7 @@ internal sealed class WarDirector
             ai.RecalculateWeaponStats();
             Plugin.Logger.LogInfo("Armed " + Name(human) + " with " + weapon.GetName());
         }
-        catch (System.Exception ex) { Plugin.Logger.LogWarning("TryArm: " + ex.Message); }
+        catch (Exception ex) { Plugin.Logger.LogWarning("TryArm: " + ex.Message); }
     }
 
     private void UpdateDoors(float now)
@@ -260,7 +260,7 @@ internal sealed class WarDirector
                 door.Barge(human);
                 _doorPlans.Remove(id);
             }
-            catch (System.Exception ex) { Plugin.Logger.LogWarning("Door: " + ex.Message); _doorPlans.Remove(id); }
+            catch (Exception ex) { Plugin.Logger.LogWarning("Door: " + ex.Message); _doorPlans.Remove(id); }
         }
     }
 

@@ -8,10 +8,10 @@ namespace AnarchyMode;
 
 internal sealed class WeaponSpawner
 {
-    private readonly System.Collections.Generic.List<NewGameLocation> _outside = new System.Collections.Generic.List<NewGameLocation>();
-    private readonly System.Collections.Generic.List<InteractablePreset> _presets = new System.Collections.Generic.List<InteractablePreset>();
-    private readonly System.Collections.Generic.List<Citizen> _citizens = new System.Collections.Generic.List<Citizen>();
-    private readonly System.Collections.Generic.List<Interactable> _streetWeapons = new System.Collections.Generic.List<Interactable>();
+    private readonly List<NewGameLocation> _outside = new List<NewGameLocation>();
+    private readonly List<InteractablePreset> _presets = new List<InteractablePreset>();
+    private readonly List<Citizen> _citizens = new List<Citizen>();
+    private readonly List<Interactable> _streetWeapons = new List<Interactable>();
 
     private System.Random _rng;
     private int _streetSpawned;
@@ -56,7 +56,7 @@ internal sealed class WeaponSpawner
             preset.SpawnIntoInventory();
             return true;
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Plugin.Logger.LogError("GivePresetToPlayer: " + ex);
             return false;
@@ -74,10 +74,10 @@ internal sealed class WeaponSpawner
         _streetSpawned = 0;
         _streetAttempts = 0;
         _presetCursor = 0;
-        _streetTarget = System.Math.Max(0, ModConfig.StreetWeaponCount.Value);
+        _streetTarget = Math.Max(0, ModConfig.StreetWeaponCount.Value);
         _armCursor = 0;
         _armed = 0;
-        _armTarget = ModConfig.ArmNpcs.Value ? System.Math.Max(0, ModConfig.MaxNpcsToArm.Value) : 0;
+        _armTarget = ModConfig.ArmNpcs.Value ? Math.Max(0, ModConfig.MaxNpcsToArm.Value) : 0;
         _rng = new System.Random(StableHash(seed + "|weapons"));
 
         try
@@ -127,7 +127,7 @@ internal sealed class WeaponSpawner
                 foreach (var preset in allPresets)
                     AddPreset(preset);
             }
-            catch (System.Exception ex) { Plugin.Logger.LogWarning("Weapon preset scan: " + ex.Message); }
+            catch (Exception ex) { Plugin.Logger.LogWarning("Weapon preset scan: " + ex.Message); }
 
             if (city.citizenDirectory != null)
             {
@@ -140,7 +140,7 @@ internal sealed class WeaponSpawner
                 }
             }
         }
-        catch (System.Exception ex) { Plugin.Logger.LogError("WeaponSpawner.Begin: " + ex); }
+        catch (Exception ex) { Plugin.Logger.LogError("WeaponSpawner.Begin: " + ex); }
 
         if (_outdoorCount == 0 || _presets.Count == 0)
             StreetSpawnDone = true;
@@ -192,7 +192,7 @@ internal sealed class WeaponSpawner
                 }
             }
         }
-        catch (System.Exception ex) { Plugin.Logger.LogWarning("SpawnStreetWeapons: " + ex.Message); }
+        catch (Exception ex) { Plugin.Logger.LogWarning("SpawnStreetWeapons: " + ex.Message); }
         if (_streetSpawned >= _streetTarget || _streetAttempts > _streetTarget * 5)
             StreetSpawnDone = true;
     }
@@ -267,7 +267,7 @@ internal sealed class WeaponSpawner
                     _armed++;
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 if (_armCursor < 5)
                     Plugin.Logger.LogWarning("ArmNpcs: " + ex.Message);
