@@ -142,7 +142,7 @@ internal sealed class WeaponSpawner
         }
         catch (Exception ex) { Plugin.Logger.LogError("WeaponSpawner.Begin: " + ex); }
 
-        if (_outdoorCount == 0 || _presets.Count == 0)
+        if (_outside.Count == 0 || _presets.Count == 0)
             StreetSpawnDone = true;
         if (!ModConfig.ArmNpcs.Value || _citizens.Count == 0 || _presets.Count == 0)
             ArmingDone = true;
@@ -157,8 +157,6 @@ internal sealed class WeaponSpawner
         if (!_presets.Contains(preset))
             _presets.Add(preset);
     }
-
-    private int _outdoorCount => _outside.Count;
 
     internal void SpawnStreetWeapons(int budget)
     {
@@ -184,7 +182,7 @@ internal sealed class WeaponSpawner
                 if (loc.anchorNode == null)
                     continue;
                 FurnitureLocation result = default(FurnitureLocation);
-                var weapon = loc.PlaceObject(preset, (Human)null, (Human)null, (Human)null, ref result, false, default(Interactable.PassedVarType), -1, true, 0, default(InteractablePreset.OwnedPlacementRule), 0, (RetailItemPreset)null, false, (Il2CppSystem.Collections.Generic.HashSet<NewRoom>)null, (string)null, (NewNode)null, "", true);
+                var weapon = loc.PlaceObject(preset, null, null, null, ref result, false, default(Interactable.PassedVarType), -1, true, 0, default(InteractablePreset.OwnedPlacementRule), 0, null, false, null, null, null, "", true);
                 if (weapon != null)
                 {
                     _streetWeapons.Add(weapon);
@@ -233,7 +231,7 @@ internal sealed class WeaponSpawner
 
                 var preset = _presets[_rng.Next(_presets.Count)];
                 FurnitureLocation result = default(FurnitureLocation);
-                var weapon = location.PlaceObject(preset, citizen, (Human)null, (Human)null, ref result, false, default(Interactable.PassedVarType), -1, true, 0, default(InteractablePreset.OwnedPlacementRule), 0, (RetailItemPreset)null, false, (Il2CppSystem.Collections.Generic.HashSet<NewRoom>)null, (string)null, node, "", true);
+                var weapon = location.PlaceObject(preset, citizen, null, null, ref result, false, default(Interactable.PassedVarType), -1, true, 0, default(InteractablePreset.OwnedPlacementRule), 0, null, false, null, null, node, "", true);
                 if (weapon == null)
                     continue;
 
