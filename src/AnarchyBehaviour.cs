@@ -349,8 +349,7 @@ public class AnarchyBehaviour : MonoBehaviour
             {
                 if (cases.activeCases != null)
                 {
-                    var list = cases.activeCases;
-                    foreach (var activeCase in list)
+                    foreach (var activeCase in cases.activeCases)
                     {
                         if (activeCase != null)
                         {

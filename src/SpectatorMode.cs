@@ -391,8 +391,7 @@ namespace AnarchyMode
 
         private static KeyCode ParseKey(string value, KeyCode fallback)
         {
-            KeyCode key;
-            return Enum.TryParse(value, true, out key) ? key : fallback;
+            return Enum.TryParse(value, true, out KeyCode key) ? key : fallback;
         }
 
         // Raycast down to the first surface so respawns land on roads/floors.
@@ -400,11 +399,10 @@ namespace AnarchyMode
         {
             try
             {
-                RaycastHit hit;
                 // The ray starts 120 above and reaches 300 down, so it finds the topmost collider
                 // from 120 above to 180 below, possibly a roof. It hits all layers and ignores
                 // triggers. A miss returns the position unchanged.
-                if (Physics.Raycast(position + Vector3.up * 120f, Vector3.down, out hit, 300f, ~0, QueryTriggerInteraction.Ignore))
+                if (Physics.Raycast(position + Vector3.up * 120f, Vector3.down, out RaycastHit hit, 300f, ~0, QueryTriggerInteraction.Ignore))
                 {
                     return hit.point + Vector3.up * 0.2f;
                 }

@@ -117,8 +117,7 @@ internal sealed class WarDirector
                 var it = city.citizenDictionary.GetEnumerator();
                 while (it.MoveNext())
                 {
-                    var kv = it.Current;
-                    AddHuman(kv.Value, player);
+                    AddHuman(it.Current.Value, player);
                     if (_humans.Count >= 5000)
                         break;
                 }
