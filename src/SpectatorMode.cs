@@ -8,10 +8,6 @@ namespace AnarchyMode
     // Free camera + respawn after death.
     internal sealed class SpectatorMode
     {
-        /// <summary>
-        /// Active (dead and spectating) and FreeCam never hold together: Enter leaves free camera
-        /// first, and ToggleFreeCam does nothing while Active.
-        /// </summary>
         private readonly Hud _hud;
 
         private GameObject _cameraObject;
@@ -23,6 +19,10 @@ namespace AnarchyMode
         private bool _hadMainCamera;
         private readonly System.Random _rng = new System.Random();
 
+        /// <summary>
+        /// Active (dead and spectating) and FreeCam never hold together: Enter leaves free camera
+        /// first, and ToggleFreeCam does nothing while Active.
+        /// </summary>
         internal bool Active { get; private set; }
         internal bool FreeCam { get; private set; }
         internal Camera ActiveCamera => _camera != null ? _camera : Camera.main;
