@@ -163,8 +163,8 @@ public class AnarchyBehaviour : MonoBehaviour
         }
         try
         {
-            var ctor = RestartSafeController.Instance;
-            if (ctor == null)
+            var restartSafe = RestartSafeController.Instance;
+            if (restartSafe == null)
             {
                 return;
             }
@@ -174,8 +174,8 @@ public class AnarchyBehaviour : MonoBehaviour
             var height = Math.Max(1, ModConfig.CityHeight.Value);
             // The game's constructor receives two more than the configured block count. Width 5
             // and height 4 give cityX 7 and cityY 6, while the log still reports 5x4.
-            ctor.cityX = width + 2;
-            ctor.cityY = height + 2;
+            restartSafe.cityX = width + 2;
+            restartSafe.cityY = height + 2;
             _citySizeApplied = true;
             Plugin.Logger.LogInfo($"City size set to {width}x{height} blocks");
         }
