@@ -70,8 +70,8 @@ internal static class Host
     /// <summary>Two blows, the second at zero health.</summary>
     internal static void KnockOut(Citizen victim, Human hitter)
     {
-        victim.RecieveDamage(0.5f, hitter);
-        victim.RecieveDamage(0.5f, hitter);
+        victim.RecieveDamage(NewAIController.BlowDamage, hitter);
+        victim.RecieveDamage(NewAIController.BlowDamage, hitter);
     }
 
     internal static Citizen Citizen(int humanID) => (Citizen)CityData.Instance.citizenDictionary[humanID];
